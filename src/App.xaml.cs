@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace bos_updater_ng
+{
+    public partial class App : Application
+    {
+    }
+}
