@@ -237,6 +237,7 @@ namespace bos_updater_ng
 			Stream iconStream = Application.GetResourceStream(new Uri(DefaultResources.tray_icon, UriKind.RelativeOrAbsolute)).Stream;
 			notifyIcon.Icon = new global::System.Drawing.Icon(iconStream);
 			iconStream.Dispose();
+			notifyIcon.Visible = true;
 		}
 
 		/// <summary>
@@ -367,7 +368,7 @@ namespace bos_updater_ng
 			launcherHardwareRendering = updater.GetGameIntOption("updater", "hardware_rendering", 0) == 1;
 			// The language falls back from the updater section to the interface section and
 			// finally to "eng".
-			language = updater.GetGameStringOption_Safe("updater", "language", "eng");
+			language = updater.GetGameStringOption_Safe("updater", "language", null);
 			if (language == null)
 			{
 				language = updater.GetGameStringOption_Safe("interface", "language", "eng");
@@ -489,9 +490,8 @@ namespace bos_updater_ng
 					return speedInBits.ToString("F2") + " " + prefix[i] + suffix;
 				}
 			}
-			// This is reached only at 1000 TB or more. The raw byte count is printed here, not a
-			// value scaled to PB.
-			return speedInBytes + " PB" + suffix;
+			// This is reached only at 1000 TB or more.
+			return (speedInBits / 1000.0).ToString("F2") + " PB" + suffix;
 		}
 
 		private void UpdateProgressInfo(int progress)
@@ -1046,9 +1046,7 @@ namespace bos_updater_ng
 				catch
 				{
 					Console.WriteLine("Remote images data is not accessible");
-					// If the remote list cannot be fetched, no carousel data is chosen, and the
-					// method ends without applying local images or skin images.
-					return;
+					remoteDoc = null;
 				}
 				bool localLoaded = localData.Load(localDoc);
 				bool remoteLoaded = remoteData.Load(remoteDoc);
