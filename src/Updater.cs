@@ -127,7 +127,17 @@ namespace bos_updater_ng
                 File.Move(fileName, backupName);
                 
                 Console.WriteLine("Updating: {0} -> {1}", updateName, fileName);
-                File.Copy(updateName, fileName);
+                try
+                {
+                    File.Copy(updateName, fileName);
+                }
+                catch
+                {
+                    // The previous library is put back, so the launcher can still load it.
+                    File.Delete(fileName);
+                    File.Move(backupName, fileName);
+                    throw;
+                }
                 // The creation time is carried over from the update file so the copy keeps the
                 // update's timestamp.
                 File.SetCreationTimeUtc(fileName, uTime);
@@ -204,12 +214,13 @@ namespace bos_updater_ng
 
         /// <summary>
         /// Clears any earlier kill signal; otherwise a previous RequestAbort would stop the new run
-        /// at once.
+        /// at once. The flag is set here, so a second call made before the thread runs returns.
         /// </summary>
         public void StartUpdate()
         {
             if (IsDownloading())
                 return;
+            downloading = true;
 
             SetValue(ValueCode.VC_KILL_SIGNAL, 0);
 

@@ -62,6 +62,19 @@ namespace bos_updater_ng.Tests
         }
 
         [Fact]
+        public void InitKeepsOldLibraryWhenSwapFails()
+        {
+            File.WriteAllText("../../data/launcher.update", "");
+            File.Copy(stub, "rofuplib64.dll");
+            File.WriteAllText("rofuplib64.dll.update", "new");
+
+            using (File.Open("rofuplib64.dll.update", FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.True(new Updater().Init());
+
+            Assert.Equal(File.ReadAllBytes(stub), File.ReadAllBytes("rofuplib64.dll"));
+        }
+
+        [Fact]
         public void InitFailsWithoutLibrary()
         {
             Assert.False(new Updater().Init());
@@ -112,6 +125,7 @@ namespace bos_updater_ng.Tests
 
             updater.StartUpdate();
             updater.RequestAbort();
+            updater.StartUpdate();
             WaitForStage(updater, UpdateStage.IL2_UPDATE_ABORT);
         }
     }
