@@ -78,7 +78,8 @@ namespace bos_updater_ng
             }
             try
             {
-                feed = SyndicationFeed.Load(XmlReader.Create(address));
+                using (XmlReader reader = XmlReader.Create(address))
+                    feed = SyndicationFeed.Load(reader);
             }
             catch
             {
@@ -110,12 +111,13 @@ namespace bos_updater_ng
                 {
                     data[i].link = item.Links[0].Uri.ToString(); // записываем url в структуру
                 }
-                data[i].title = item.Title.Text; // записываем заголовок в структуру
-                data[i].text = item.Summary.Text; // записываем текст в структуру
+                // A missing title or summary stays null; the caller then shows no news.
+                data[i].title = item.Title?.Text; // записываем заголовок в структуру
+                data[i].text = item.Summary?.Text; // записываем текст в структуру
                 Console.WriteLine("feed title is {0}, text is: {1}, link: {2}", data[i].title, data[i].text, data[i].link); // логируем данные для отладки
                 // For example, a 300-character summary whose last usable space is at 142 becomes
                 // its first 142 characters plus "...".
-                if (data[i].text.Length > 150) // если длина текста больше 150 символов
+                if (data[i].text?.Length > 150) // если длина текста больше 150 символов
                 {
                     int index = FindLastWordIndex(data[i].text); // нахождение индекса
                     data[i].text = data[i].text.Substring(0, index) + "..."; // дописываем "..." к тексту

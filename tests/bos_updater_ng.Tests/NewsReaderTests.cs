@@ -45,6 +45,15 @@ namespace bos_updater_ng.Tests
             Assert.Null(NewsReader.UpdateNews(WriteFeed("")));
         }
 
+        [Fact]
+        public void ItemWithoutDescriptionHasNoText()
+        {
+            NewsData[] news = NewsReader.UpdateNews(WriteFeed("<item><title>only</title><link>http://www.example.com/</link></item>"));
+
+            Assert.Equal("only", news[0].title);
+            Assert.Null(news[0].xamlString);
+        }
+
         [Theory]
         [InlineData(160, 155, 151)]
         [InlineData(160, 20, 20)]
