@@ -1492,11 +1492,14 @@ namespace bos_updater_ng
 				LanguageBox.Items.Add(item);
 				Console.WriteLine("Locale {0} was registered", langs[i]);
 			}
+			// Only the registered locales stay, so langs indices match the combo items.
+			langs = langs.Where(locales.ContainsKey).ToArray();
 		}
 
 		/// <summary>
 		/// When the locale has no "culture" entry, Translate returns the key itself, and the
-		/// current culture is left unchanged. With no locale loaded, en-US is used.
+		/// current culture is left unchanged. With no locale loaded, or a culture name that does
+		/// not exist, en-US is used.
 		/// </summary>
 		private void SetCulture()
 		{
@@ -1514,7 +1517,13 @@ namespace bos_updater_ng
 			if (cultureString != null)
 			{
 				Console.WriteLine("Trying culture {0}", cultureString);
-				cultureInfo = CultureInfo.GetCultureInfo(cultureString);
+				try
+				{
+					cultureInfo = CultureInfo.GetCultureInfo(cultureString);
+				}
+				catch (CultureNotFoundException)
+				{
+				}
 			}
 			if (cultureInfo == null)
 			{
