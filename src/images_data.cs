@@ -268,6 +268,8 @@ namespace bos_updater_ng
                     bitmapImages.Add(img);
                 }
             }
+
+            wc.Dispose();
         }
 
         /// <summary>
