@@ -14,8 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
-using System.Security.Cryptography;
 using System.Windows.Interop;
 using System.Web.Script.Serialization;
 using System.Net;

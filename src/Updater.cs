@@ -1,15 +1,7 @@
 using System;
-using System.Data;
-using System.Diagnostics;
 using System.IO;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Windows.Controls;
-using System.Windows;
-
-using WinForms = System.Windows.Forms;
 
 namespace bos_updater_ng
 {

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Windows.Controls;
 using System.Xml.Linq;
 using System.Windows.Media.Imaging;
 

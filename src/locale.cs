@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Windows.Controls;
 using System.Xml.Linq;
 
 namespace bos_updater_ng
