@@ -133,24 +133,24 @@ namespace bos_updater_ng
 		/// MESSAGE_CODE; every other message is passed on untouched, because the hook returns zero
 		/// and never sets handled.
 		/// </summary>
-		private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParamOrig, IntPtr lParam, ref bool handled)
+		private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
 		{
-			if (msg != 273)
+			if (msg != MESSAGE_CODE)
 			{
 				return IntPtr.Zero;
 			}
 			// Only the low 16 bits of wParam hold the control id, so the upper half is masked away
-			// before the switch. Id 100 is START_CONTROL_ID and 101 is STOP_CONTROL_ID.
-			switch (wParamOrig.ToInt32() & 0xFFFF)
+			// before the switch.
+			switch (wParam.ToInt32() & 0xFFFF)
 			{
-			case 100:
+			case START_CONTROL_ID:
 				Console.WriteLine("GAME SAYS: you can start p2p");
 				if (updater != null && !updater.IsDownloading())
 				{
 					Console.WriteLine("Enabling downloading");
 				}
 				break;
-			case 101:
+			case STOP_CONTROL_ID:
 				Console.WriteLine("GAME SAYS: stop p2p");
 				if (updater != null && updater.IsDownloading())
 				{
@@ -183,7 +183,7 @@ namespace bos_updater_ng
 					return;
 				}
 			}
-			IntPtr queryMessage = new IntPtr(100);
+			IntPtr queryMessage = new IntPtr(QUERY_CONTROL_ID);
 			IntPtr param = ((launcherHwndSource != null) ? launcherHwndSource.Handle : IntPtr.Zero);
 			IntPtr hWndGame = gameProcess.MainWindowHandle;
 			// MainWindowHandle can be zero while the game window is still being created. The
@@ -205,11 +205,11 @@ namespace bos_updater_ng
 				}
 				findCounter++;
 			}
-			if (!(hWndGame == IntPtr.Zero))
+			if (hWndGame != IntPtr.Zero)
 			{
 				// PostMessage is used rather than SendMessage, so the launcher does not block
 				// while waiting for the game to handle the message.
-				PostMessage(hWndGame, 273, queryMessage, param);
+				PostMessage(hWndGame, MESSAGE_CODE, queryMessage, param);
 			}
 		}
 
