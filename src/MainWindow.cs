@@ -266,10 +266,6 @@ namespace bos_updater_ng
 		private void ApplySkin()
 		{
 			skin = new Skin();
-			if (skin == null)
-			{
-				return;
-			}
 			skin.Load("../../data/updater/skin.xml");
 			if (!skin.showLogo)
 			{
@@ -503,7 +499,7 @@ namespace bos_updater_ng
 		{
 			updateProgress.Minimum = 0.0;
 			updateProgress.Maximum = all;
-			updateProgress.Value = (double)progress;
+			updateProgress.Value = progress;
 		}
 
 		/// <summary>
@@ -612,10 +608,8 @@ namespace bos_updater_ng
 			int progress = updater.GetProgress();
 			ulong downSizeBytes = updater.GetEstimatedSize();
 			ulong downSizeKb = downSizeBytes / 1024;
-			ulong downSizeMb = downSizeKb / 1024;
 			ulong curSizeBytes = updater.GetDownloadedSize();
 			ulong curSizeKb = curSizeBytes / 1024;
-			ulong curSizeMb = curSizeKb / 1024;
 			updater.GetValue(ValueCode.VC_UPLOAD_SPEED);
 			// The speed sample is refreshed only after more than 64 KiB (65536 bytes) has arrived
 			// and more than one second has passed. For example, 3 000 000 bytes over 1.5 s gives 2
@@ -623,10 +617,10 @@ namespace bos_updater_ng
 			if (curSizeBytes - updater.prevDownloaded > 65536)
 			{
 				int ticksnow = Environment.TickCount;
-				double since = (double)(ticksnow - updater.ticks) / 1000.0;
+				double since = (ticksnow - updater.ticks) / 1000.0;
 				if (since > 1.0)
 				{
-					updater.diffSize = (ulong)((double)(curSizeBytes - updater.prevDownloaded) / since);
+					updater.diffSize = (ulong)((curSizeBytes - updater.prevDownloaded) / since);
 					updater.ticks = ticksnow;
 					updater.prevDownloaded = curSizeBytes;
 				}
@@ -854,8 +848,7 @@ namespace bos_updater_ng
 					news = localNews;
 				}
 				// If any item has no title or body, nothing is shown at all.
-				NewsData[] array = news;
-				foreach (NewsData nd in array)
+				foreach (NewsData nd in news)
 				{
 					if (nd.xamlString == null || nd.title == null)
 					{
@@ -875,7 +868,7 @@ namespace bos_updater_ng
 							{
 								DoubleAnimation da2 = new DoubleAnimation();
 								da2.From = 0.0;
-								da2.To = 1f;
+								da2.To = 1.0;
 								da2.Duration = new Duration(TimeSpan.FromSeconds(1.5));
 								news_body_2_border.BeginAnimation(UIElement.OpacityProperty, da2);
 								news_link_2_border.BeginAnimation(UIElement.OpacityProperty, da2);
@@ -893,7 +886,7 @@ namespace bos_updater_ng
 							{
 								DoubleAnimation da = new DoubleAnimation();
 								da.From = 0.0;
-								da.To = 1f;
+								da.To = 1.0;
 								da.Duration = new Duration(TimeSpan.FromSeconds(1.5));
 								news_body_1_border.BeginAnimation(UIElement.OpacityProperty, da);
 								news_link_1_border.BeginAnimation(UIElement.OpacityProperty, da);
@@ -916,9 +909,9 @@ namespace bos_updater_ng
 			DoubleAnimation showAnimation = new DoubleAnimation();
 			DoubleAnimation hideAnimation = new DoubleAnimation();
 			showAnimation.From = 0.0;
-			showAnimation.To = 1f;
+			showAnimation.To = 1.0;
 			showAnimation.Duration = duration;
-			hideAnimation.From = 1f;
+			hideAnimation.From = 1.0;
 			hideAnimation.To = 0.0;
 			hideAnimation.Duration = duration;
 			// Two stacked images cross-fade: the one that is hidden right now receives the new
@@ -1024,7 +1017,7 @@ namespace bos_updater_ng
 			Console.WriteLine("Loading images data");
 			ImagesData localData = new ImagesData();
 			ImagesData remoteData = new ImagesData();
-			if (skin == null || (skin != null && skin.mergeCarousels))
+			if (skin == null || skin.mergeCarousels)
 			{
 				XDocument localDoc;
 				try
@@ -1073,8 +1066,7 @@ namespace bos_updater_ng
 			{
 				return;
 			}
-			string[] carouselImages = skin.carouselImages;
-			foreach (string carouselImage in carouselImages)
+			foreach (string carouselImage in skin.carouselImages)
 			{
 				dataToUse.Add(null, carouselImage);
 			}
@@ -1458,11 +1450,10 @@ namespace bos_updater_ng
 			LanguageBox.Items.Clear();
 			locales.Clear();
 			Console.WriteLine("Loading locales");
-			string[] localeFiles = Directory.GetFiles("..\\\\..\\\\data\\\\updater\\\\", "*.xml");
+			string[] localeFiles = Directory.GetFiles("..\\..\\data\\updater\\", "*.xml");
 			langs = new string[localeFiles.Length];
 			int index = 0;
-			string[] array = localeFiles;
-			foreach (string fileName in array)
+			foreach (string fileName in localeFiles)
 			{
 				string locName = fileName.Substring(fileName.LastIndexOf('\\') + 1);
 				locName = locName.Substring(0, locName.LastIndexOf('.'));
@@ -1555,8 +1546,7 @@ namespace bos_updater_ng
 			setting_autoscale.Content = currentLocale.Translate("setting_autoscale", DefaultResources.setting_autoscale);
 			setting_mods.Content = currentLocale.Translate("setting_mods", DefaultResources.setting_mods);
 			stop_label.Content = currentLocale.Translate("stop_label", DefaultResources.stop_label);
-			string text = null;
-			text = currentLocale.Translate("setting_fullscreen_hint", null);
+			string text = currentLocale.Translate("setting_fullscreen_hint", null);
 			if (text != null)
 			{
 				setting_fullscreen.SetValue(ToolTipProperty, text);
@@ -1656,7 +1646,7 @@ namespace bos_updater_ng
 			}
 			string locale = Translate("logo_source", DefaultResources.logo_source);
 			Console.WriteLine("Updating logo from {0}", DefaultResources.logo_source);
-			BitmapImage bmp = null;
+			BitmapImage bmp;
 			try
 			{
 				bmp = new BitmapImage();
@@ -1670,22 +1660,15 @@ namespace bos_updater_ng
 				Console.WriteLine("Failed to update logo");
 				return;
 			}
-			if (bmp == null)
-			{
-				return;
-			}
 			Console.WriteLine("Switching to UI thread for setting logo UI element");
 			base.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (ThreadStart)delegate
 			{
-				if (bmp != null)
+				try
 				{
-					try
-					{
-						il2logo.Source = bmp;
-					}
-					catch
-					{
-					}
+					il2logo.Source = bmp;
+				}
+				catch
+				{
 				}
 			});
 		}
@@ -1702,7 +1685,7 @@ namespace bos_updater_ng
 			UpdateLogo(language);
 			Localize();
 			isSettingChanged = true;
-			if (skin == null || (skin != null && skin.showNews))
+			if (skin == null || skin.showNews)
 			{
 				UpdateNews();
 			}
