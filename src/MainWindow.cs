@@ -356,7 +356,7 @@ namespace bos_updater_ng
 			bool isMGPUCompatible = updater.GetGameIntOption("graphics", "mgpu_compatible", 0) == 1;
 			bool isMaxCacheRes = updater.GetGameIntOption("graphics", "max_cache_res", 1) == 1;
 			bool isVR = updater.GetGameIntOption("graphics", "or_enable", 1) == 1;
-			int isAuto = updater.GetGameIntOption("interface", "scale", -1);
+			int scale = updater.GetGameIntOption("interface", "scale", -1);
 			bool isMods = updater.GetGameIntOption("system", "modes", 0) == 1;
 			int enableUDP = updater.GetGameIntOption("updater", "enable_udp", 0);
 			launcherHardwareRendering = updater.GetGameIntOption("updater", "hardware_rendering", 0) == 1;
@@ -375,7 +375,7 @@ namespace bos_updater_ng
 			setting_mgpu.IsChecked = isMGPUCompatible;
 			setting_FourK.IsChecked = isMaxCacheRes;
 			setting_vr.IsChecked = isVR;
-			if (isAuto == -1)
+			if (scale == -1)
 			{
 				setting_autoscale.IsChecked = true;
 			}
@@ -469,23 +469,23 @@ namespace bos_updater_ng
 		/// divides to 1500 (not below 1000), then to 1.5, which is printed as "1.50 MB" plus the
 		/// suffix. Zero returns "0" plus the suffix, with no unit.
 		/// </summary>
-		private string MakeKiloString(ulong speedInBytes, string suffix)
+		private string MakeKiloString(ulong bytes, string suffix)
 		{
-			if (speedInBytes == 0)
+			if (bytes == 0)
 			{
 				return "0" + suffix;
 			}
-			double speedInBits = speedInBytes;
+			double scaled = bytes;
 			for (int i = 0; i < prefix.Length; i++)
 			{
-				speedInBits /= 1000.0;
-				if (speedInBits < 1000.0)
+				scaled /= 1000.0;
+				if (scaled < 1000.0)
 				{
-					return speedInBits.ToString("F2") + " " + prefix[i] + suffix;
+					return scaled.ToString("F2") + " " + prefix[i] + suffix;
 				}
 			}
 			// This is reached only at 1000 TB or more.
-			return (speedInBits / 1000.0).ToString("F2") + " PB" + suffix;
+			return (scaled / 1000.0).ToString("F2") + " PB" + suffix;
 		}
 
 		private void UpdateProgressInfo(int progress)
@@ -667,8 +667,8 @@ namespace bos_updater_ng
 						break;
 					case UpdateStage.IL2_UPDATE_GET_PATCHES:
 					{
-						string updateText2 = string.Format(Translate("update_get_patches", DefaultResources.update_get_patches), MakeKiloString(curSizeBytes, ""), MakeKiloString(downSizeBytes, ""), MakeKiloString(updater.diffSize, "/s"));
-						UpdateLabelContent(updateText2);
+						string updateText = string.Format(Translate("update_get_patches", DefaultResources.update_get_patches), MakeKiloString(curSizeBytes, ""), MakeKiloString(downSizeBytes, ""), MakeKiloString(updater.diffSize, "/s"));
+						UpdateLabelContent(updateText);
 						// The bar is scaled in KiB, not bytes. This keeps the values small; the
 						// bar maximum is the estimated size.
 						UpdateProgressInfo(curSizeKb, downSizeKb);
@@ -777,27 +777,27 @@ namespace bos_updater_ng
 			{
 				Console.WriteLine("Failed to get browser command (first attempt): {0}", ex);
 			}
-			string subkeyPayload = ((userChoiceSubkey != null) ? (userChoiceSubkey + "\\shell\\open\\command") : "http\\shell\\open\\command");
+			string commandSubkey = ((userChoiceSubkey != null) ? (userChoiceSubkey + "\\shell\\open\\command") : "http\\shell\\open\\command");
 			try
 			{
-				Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(subkeyPayload, writable: false);
+				Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(commandSubkey, writable: false);
 				if (registryKey == null)
 				{
 					return null;
 				}
-				string s = (string)registryKey.GetValue(null, null);
-				if (s != null)
+				string openCommand = (string)registryKey.GetValue(null, null);
+				if (openCommand != null)
 				{
-					string[] partsOpenCmd = s.Split('"');
+					string[] partsOpenCmd = openCommand.Split('"');
 					if (partsOpenCmd.Length > 1)
 					{
 						return partsOpenCmd[1];
 					}
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Console.WriteLine("Failed to get browser command: {0}", ex2);
+				Console.WriteLine("Failed to get browser command: {0}", ex);
 			}
 			return null;
 		}
@@ -996,10 +996,10 @@ namespace bos_updater_ng
 			{
 				if (isDown)
 				{
-					Point point3 = window.PointToScreen(eventArgs.GetPosition(window));
-					window.Left += point3.X - position.X;
-					window.Top += point3.Y - position.Y;
-					position = point3;
+					Point current = window.PointToScreen(eventArgs.GetPosition(window));
+					window.Left += current.X - position.X;
+					window.Top += current.Y - position.Y;
+					position = current;
 				}
 			};
 			window.MouseLeave += delegate
@@ -1644,14 +1644,14 @@ namespace bos_updater_ng
 			{
 				return;
 			}
-			string locale = Translate("logo_source", DefaultResources.logo_source);
+			string logoSource = Translate("logo_source", DefaultResources.logo_source);
 			Console.WriteLine("Updating logo from {0}", DefaultResources.logo_source);
 			BitmapImage bmp;
 			try
 			{
 				bmp = new BitmapImage();
 				bmp.BeginInit();
-				bmp.UriSource = new Uri(locale, UriKind.RelativeOrAbsolute);
+				bmp.UriSource = new Uri(logoSource, UriKind.RelativeOrAbsolute);
 				bmp.CacheOption = BitmapCacheOption.OnLoad;
 				bmp.EndInit();
 			}
