@@ -95,6 +95,6 @@ namespace bos_updater_ng
         IL2_UPDATE_TORRENT = 16,
         IL2_UPDATE_SEED,
         IL2_UPDATE_EXTRACTING,
-    };
+    }
 
 }

@@ -44,7 +44,7 @@ namespace bos_updater_ng
                     noSpaces = true; // проверка – после позиции есть непустой текст
                 }
 
-                if (str[i] == ' ' & noSpaces) // пробел, после которого есть непустой текст
+                if (str[i] == ' ' && noSpaces) // пробел, после которого есть непустой текст
                 {
                     return i; // возвращаем индекс 
                 }
@@ -86,7 +86,6 @@ namespace bos_updater_ng
                 Console.WriteLine("Failed to parse news feed");
                 return null; // что-то пошло не так :(
             }
-            var items = feed.Items;
             // At most two items, e.g. a feed of 5 gives 2 and a feed of 1 gives 1.
             int count = feed.Items.Count() < 2 ? feed.Items.Count() : 2;
             if (count == 0)

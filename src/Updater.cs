@@ -368,14 +368,12 @@ namespace bos_updater_ng
         /// </summary>
         public string GetGameStringOption_Safe(string section, string option, string defaultValue)
         {
-            string gamePath;
-
-            IntPtr gamePathPtr = rofupLib.GetConfigStringOption_cstr(section, option);
-            gamePath = Marshal.PtrToStringAnsi(gamePathPtr);
-            if (gamePath == null)
+            IntPtr valuePtr = rofupLib.GetConfigStringOption_cstr(section, option);
+            string value = Marshal.PtrToStringAnsi(valuePtr);
+            if (value == null)
                 return defaultValue;
 
-            return gamePath;
+            return value;
         }
 
         public ulong GetValue(ValueCode vc)
@@ -389,7 +387,7 @@ namespace bos_updater_ng
         public bool SetValue(ValueCode vc, ulong value)
         {
             bool result = rofupLib.SetValue((int)vc, value);
-            if (result == false)
+            if (!result)
                 Console.WriteLine("Failed to set {0} for {1}", value, vc.ToString());
 
             return result;

@@ -136,26 +136,26 @@ namespace bos_updater_ng
         {
             Console.WriteLine("Loading local image {0}", localName);
 
-            BitmapImage bitImage1 = null;
+            BitmapImage bitmap = null;
             try
             {
-                bitImage1 = new BitmapImage();
-                bitImage1.BeginInit();
-                bitImage1.UriSource = new Uri(localName, UriKind.Absolute);
+                bitmap = new BitmapImage();
+                bitmap.BeginInit();
+                bitmap.UriSource = new Uri(localName, UriKind.Absolute);
                 // OnLoad reads the whole file during EndInit, so the file is not kept open and can
                 // be replaced by a later download.
-                bitImage1.CacheOption = BitmapCacheOption.OnLoad;
-                bitImage1.DecodePixelHeight = height;
-                bitImage1.DecodePixelWidth = width;
-                bitImage1.EndInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.DecodePixelHeight = height;
+                bitmap.DecodePixelWidth = width;
+                bitmap.EndInit();
             }
             catch
             {
                 Console.WriteLine("Failed to load local image {0}", localName);
-                bitImage1 = null;
+                bitmap = null;
             }
 
-            return bitImage1;
+            return bitmap;
         }
 
         /// <summary>
@@ -314,5 +314,5 @@ namespace bos_updater_ng
 
             return bitmapImages[counter++];
         }
-    };
+    }
 }
